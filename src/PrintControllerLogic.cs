@@ -13,73 +13,14 @@ using Talrenia.Printing.DTO;
 
 namespace Talrenia.Printing.Server
 {
-    public class PrintControllerLogic<TKey, TUser> where TKey : struct, IEquatable<TKey> where TUser : IdentityUser
+    public partial class PrintControllerLogic<TKey, TUser> where TKey : struct, IEquatable<TKey> where TUser : IdentityUser
     {
-        readonly IPrintingDbContext<TKey> db;
-        private readonly UserManager<TUser> userManager;
-        private readonly IDataProtector dataProtector;
-        private readonly IPrintHelper<TKey> printHelper;
-
-        public PrintControllerLogic(IPrintingDbContext<TKey> db, UserManager<TUser> userManager, IDataProtectionProvider dataProtectionProvider, IPrintHelper<TKey> printHelper)
-        {
-            this.db = db;
-            this.userManager = userManager;
-            dataProtector = dataProtectionProvider.CreateProtector("PrintHubAuthHandler");
-            this.printHelper = printHelper;
-        }
-
-        public virtual ActionResult Ping()
-        {
-            return new StatusCodeResult(200);
-        }
-
-        public async virtual Task<ActionResult> GetPrintServiceInstaller(HttpContext context, CancellationToken cancellationToken)
-        {
-            if (string.IsNullOrWhiteSpace(printHelper.Options.PrintInstallerMsiContainer))
-            {
-                return new ContentResult
-                {
-                    Content = "No Print Installer MSI Container Specified",
-                    StatusCode = 404
-                };
-            }
-
-            List<string> list = await printHelper.ListFiles(printHelper.Options.PrintInstallerMsiContainer!, "PrintServiceInstaller", cancellationToken);
-            var zips = list.Where(a => a.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)).ToList();
-            if (zips.Count == 0)
-            {
-                return new ContentResult
-                {
-                    Content = "No Print Installer MSI Found",
-                    StatusCode = 404
-                };
-            }
-
-            string? newest = zips.OrderByDescending(a =>
-            {
-                var parts = a.Split('-');
-                if (parts.Length < 2)
-                    return new Version(0, 0, 0, 0); 
-                string versionPart = parts[1].Replace(".zip", "");
-                return new Version(versionPart);
-            }).FirstOrDefault();
-            if (newest is null)
-            {
-                return new ContentResult
-                {
-                    Content = "No Print Installer MSI Found",
-                    StatusCode = 404
-                };
-            }
-
-            DownloadFileResult result = await printHelper.DownloadFile(printHelper.Options.PrintInstallerMsiContainer!, newest, cancellationToken);
-            context.Response.Headers["Content-Length"] = result.Length.ToString();
-            return new FileStreamResult(result.Stream, "application/octet-stream")
-            {
-                FileDownloadName = newest,
-            };
-        }
-
+        /// <summary>
+        /// Print Client will call this at startup to log in to the server.
+        /// or in the response to a Server requesting a machine connect.
+        ///
+        /// Starts communications so the client can ask for print jobs.
+        /// </summary>
         public virtual async Task<TokenResult> GetToken(GetTokenData data, HttpContext context, CancellationToken cancellationToken)
         {
             if (string.IsNullOrWhiteSpace(data.UserName) || string.IsNullOrWhiteSpace(data.Password) || string.IsNullOrWhiteSpace(data.MachineName))
@@ -95,6 +36,8 @@ namespace Talrenia.Printing.Server
             TUser? user = await userManager.FindByNameAsync(data.UserName);
             if (user is null)
             {
+                // Same message as a wrong password, so the response does not reveal whether the
+                // username exists.
                 return new TokenResult
                 {
                     Success = false,
@@ -134,6 +77,8 @@ namespace Talrenia.Printing.Server
             }
 
             await userManager.ResetAccessFailedCountAsync(user);
+            // Clients are keyed by machine name. The first sign-in creates the record, and later
+            // sign-ins record the user in ChangeUser.
             var client = await db.PrintClient.Where(a => a.MachineName == data.MachineName).FirstOrDefaultAsync();
             if (client is null)
             {
@@ -150,8 +95,12 @@ namespace Talrenia.Printing.Server
             }
             string? version = context.Request.Headers["X-Version"];
             client.Version = version;
+            // Local server time, whereas the token's Created below is UTC.
             client.LastConnection = DateTime.Now;
+            // Each sign-in replaces the secret, so tokens issued earlier carry a secret that no longer
+            // matches the stored one.
             client.ClientSecret = Guid.NewGuid().ToString();
+            // Saved before the token is built, so the token carries the secret that was stored.
             await db.SaveChangesAsync();
 
             var token = new TokenContents()
@@ -171,6 +120,7 @@ namespace Talrenia.Printing.Server
 
         protected virtual bool TryParse(string id, out TKey result)
         {
+            // Only Guid and int keys parse. Any other TKey returns false with a default result.
             if (typeof(TKey) == typeof(Guid))
             {
                 if (Guid.TryParse(id, out Guid guidResult))
@@ -223,8 +173,12 @@ namespace Talrenia.Printing.Server
             return result;
         }
 
+        /// <summary>
+        /// Filld Out the Print Job Request
+        /// </summary>
         protected virtual PrintJobRequest CreatePrintJobRequest(IPrintClient<TKey> client, IPrintClientPrinter<TKey> printer, IPrintQueue<TKey> queue)
         {
+            // Null printer names become "", and a null document type becomes "Unknown".
             PrintJobRequest printJobRequest = new PrintJobRequest();
             printJobRequest.IDPrintQueue = queue.IDPrintQueue.ToString() ?? "";
             printJobRequest.PrinterName = printer.PrinterName ?? "";
@@ -246,9 +200,14 @@ namespace Talrenia.Printing.Server
             return printJobRequest;
         }
 
+        /// <summary>
+        /// Fills out the response headers with information when the Print Job starts.
+        /// </summary>
         protected virtual void SetPrintJobHeaders(HttpContext context, IPrintClient<TKey> client, IPrintClientPrinter<TKey> printer, IPrintQueue<TKey> queue)
         {
             PrintJobRequest printJobRequest = CreatePrintJobRequest(client, printer, queue);
+            // Must run before the response body starts, since headers cannot change once the response
+            // has begun.
             printJobRequest.ToDictionary(context.Response.Headers);
         }
     }

@@ -1,0 +1,7 @@
+namespace Talrenia.Printing.DTO
+{
+    public class DownloadPrintJobData
+    {
+        public string IDPrintQueue { get; set; } = "";
+    }
+}
