@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Primitives;
 using System.Data;
+using System.Security.Claims;
 using System.Text.Json;
 using Talrenia.Common;
 using Talrenia.Common.Models;
@@ -149,11 +150,13 @@ namespace Talrenia.Printing.Server
                 return new StatusCodeResult(400);
             }
 
+            // Only the calling client's own jobs are found.
+            var machineName = context.User.FindFirst(ClaimTypes.Name)?.Value;
             var printer = await (
                 from p in db.PrintClientPrinter
                 join c in db.PrintClient on p.PrintClientID equals c.IDPrintClient
                 join q in db.PrintQueue on p.IDPrintClientPrinter equals q.PrintClientPrinterID
-                where q.IDPrintQueue.Equals(id)
+                where q.IDPrintQueue.Equals(id) && c.MachineName == machineName
                 select new { PrintClientPrinter = p, PrintClient = c, PrintQueue = q }
             ).FirstOrDefaultAsync();
             if (printer is null)

@@ -21,7 +21,7 @@ namespace Talrenia.Printing.Server
 
         public Task RunPrintJobs() => logic.RunPrintJobs(Context);
 
-        public Task SetPrintJobStatus(PrintJobResult result) => logic.SetPrintJobStatus(result);
+        public Task SetPrintJobStatus(PrintJobResult result) => logic.SetPrintJobStatus(Context, result);
 
         public override Task OnDisconnectedAsync(Exception? exception)
         {

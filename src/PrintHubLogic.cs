@@ -137,12 +137,20 @@ namespace Talrenia.Printing.Server
         /// <summary>
         /// Updates the print job status.
         /// </summary>
+        /// <param name="Context">The hub caller context; only its own jobs are updated.</param>
         /// <param name="result">The print job result.</param>
-        public virtual async Task SetPrintJobStatus(PrintJobResult result)
+        public virtual async Task SetPrintJobStatus(HubCallerContext Context, PrintJobResult result)
         {
             var key = Common.EFCore.KeyHelper.ParseKeyValue<TKey>(result.IDPrintQueue);
+            var machineName = Context.User.FindFirst(System.Security.Claims.ClaimTypes.Name).Value;
 
-            var printQueue = await db.PrintQueue.Where(a => a.IDPrintQueue.Equals(key)).FirstOrDefaultAsync();
+            var printQueue = await (
+                from q in db.PrintQueue
+                join p in db.PrintClientPrinter on q.PrintClientPrinterID equals p.IDPrintClientPrinter
+                join c in db.PrintClient on p.PrintClientID equals c.IDPrintClient
+                where q.IDPrintQueue.Equals(key) && c.MachineName == machineName
+                select q
+            ).FirstOrDefaultAsync();
             if (printQueue is not null)
             {
                 printQueue.Status = result.Success ? "PRINTED" : "ERROR";

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Talrenia.Printing.Data;
+using Talrenia.Printing.DTO;
 
 namespace Talrenia.Printing.Server.Tests;
 
@@ -99,14 +100,21 @@ public class RuleTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task DownloadPrintJob_answers_400_for_a_bad_id_and_404_for_an_unknown_job()
+    public async Task Jobs_answer_400_for_a_bad_id_404_for_an_unknown_job_and_stay_with_their_client()
     {
         var (hub, _, token) = await server.Connect("MACHINE-MISSING");
+        var (owner, _, _) = await server.Connect("MACHINE-OWNER");
+        await owner.InvokeAsync<string>("RegisterPrinters", JobTests.Printers("Laser"));
         var jobs = new JobTests(server);
+        var job = await jobs.AddJob("MACHINE-OWNER", "PENDING");
 
         Assert.Equal(HttpStatusCode.BadRequest, (await jobs.Download("not-a-guid", token)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await jobs.Download(Guid.NewGuid().ToString(), token)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await jobs.Download(job.IDPrintQueue.ToString(), token)).StatusCode);
+        await hub.InvokeAsync("SetPrintJobStatus", new PrintJobResult { IDPrintQueue = job.IDPrintQueue.ToString(), Success = true });
+        Assert.Equal("PENDING", (await server.Db().Set<PrintQueue>().SingleAsync(a => a.IDPrintQueue == job.IDPrintQueue)).Status);
         await hub.DisposeAsync();
+        await owner.DisposeAsync();
     }
 
     [Fact]
