@@ -72,9 +72,10 @@ public partial class PrintControllerLogic<TKey, TUser> where TKey: struct, IEqua
             }
             else
             {
-                var replaced = split[1].Replace(".zip", "");
+                var replaced = split[1].Replace(".zip", "", StringComparison.OrdinalIgnoreCase);
 
-                return new Version(replaced);
+                // A single number such as "2" is read as 2.0.
+                return new Version(replaced.Contains('.') ? replaced : replaced + ".0");
             }
         }).FirstOrDefault();
 

@@ -28,6 +28,7 @@ public class JobTests(ServerFixture server)
         var container = server.Container(server.InstallerContainer);
         await container.UploadBlobAsync("PrintServiceInstaller-1.2.9.zip", BinaryData.FromString("old"));
         await container.UploadBlobAsync("PrintServiceInstaller-1.2.10.zip", BinaryData.FromString("newest"));
+        await container.UploadBlobAsync("PrintServiceInstaller-1.0.0.ZIP", BinaryData.FromString("upper-case"));
 
         var response = await server.CreateClient().GetAsync("/api/Print/GetPrintServiceInstaller");
 
