@@ -25,7 +25,7 @@ public partial class PrintControllerLogic<TKey, TUser> where TKey: struct, IEqua
         this.userManager = userManager;
         // Tokens unprotect only with a protector of the same purpose string, so changing it
         // invalidates every issued token.
-        dataProtector = dataProtectionProvider.CreateProtector("PrintHubAuthHandler");
+        dataProtector = dataProtectionProvider.CreateProtector(PrintHubAuthHandler<TKey>.DataProtectionPurpose);
         this.printHelper = printHelper;
     }
 
