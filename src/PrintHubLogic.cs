@@ -81,15 +81,15 @@ namespace Talrenia.Printing.Server
             printClient.LastConnection = DateTime.Now;
             printClient.Version = Context.User.Claims.Where(a => a.Type == System.Security.Claims.ClaimTypes.Version).Select(a => a.Value).FirstOrDefault() ?? "Unknown";
 
-            var PrinterNames = await db.PrintClientPrinter.Where(a => a.PrintClientID.Equals(printClient.IDPrintClient)).ToListAsync();
+            var registeredPrinters = await db.PrintClientPrinter.Where(a => a.PrintClientID.Equals(printClient.IDPrintClient)).ToListAsync();
 
             Regex regex = new(c_exclude_regex);
 
             // Filtrar las impresoras que no coinciden con el patrón
             var filteredPrinters = data.printers.Where(a => !string.IsNullOrWhiteSpace(a.Name) && !regex.IsMatch(a.Name)).ToList();
 
-            // Para cada impresora en `PrinterNames` que no están en `filteredPrinters`, establecer `Active` en `false`
-            var inactivePrinters = PrinterNames.Where(a => !filteredPrinters.Select(b => b.Name).Contains(a.PrinterName)).ToList();
+            // Para cada impresora en `registeredPrinters` que no están en `filteredPrinters`, establecer `Active` en `false`
+            var inactivePrinters = registeredPrinters.Where(a => !filteredPrinters.Select(b => b.Name).Contains(a.PrinterName)).ToList();
             foreach (var printer in inactivePrinters)
             {
                 printer.Active = false;
@@ -101,20 +101,20 @@ namespace Talrenia.Printing.Server
             foreach (var p in filteredPrinters)
             {
                 p.ConnectionId = Context.ConnectionId;
-                var pn = PrinterNames.FirstOrDefault(a => a.PrinterName == p.Name);
-                if (pn is null)
+                var registeredPrinter = registeredPrinters.FirstOrDefault(a => a.PrinterName == p.Name);
+                if (registeredPrinter is null)
                 {
-                    pn = db.PrintClientPrinter.New(a => {
+                    registeredPrinter = db.PrintClientPrinter.New(a => {
                         a.PrintClient = printClient;
                         a.PrinterName = p.Name;
                     });
-                    db.PrintClientPrinter.Add(pn);
-                    PrinterNames.Add(pn);
+                    db.PrintClientPrinter.Add(registeredPrinter);
+                    registeredPrinters.Add(registeredPrinter);
                 }
-                pn.Active = true;
+                registeredPrinter.Active = true;
 
                 await db.SaveChangesAsync();
-                ClientPrinters[pn.IDPrintClientPrinter] = p;
+                ClientPrinters[registeredPrinter.IDPrintClientPrinter] = p;
             }
 
             db.SaveChanges();
@@ -172,10 +172,10 @@ namespace Talrenia.Printing.Server
             lock (ClientPrinters)
             {
                 // Get all the printer keys associated with the connection ID
-                var iPrint = ClientPrinters.Where(a => a.Value.ConnectionId == Context.ConnectionId).Select(a => a.Key).ToList();
+                var printerKeys = ClientPrinters.Where(a => a.Value.ConnectionId == Context.ConnectionId).Select(a => a.Key).ToList();
 
                 // Loop through each printer key and remove it from the client printers list
-                foreach (var key in iPrint)
+                foreach (var key in printerKeys)
                 {
                     ClientPrinters.TryRemove(key, out var value);
                 }
