@@ -128,8 +128,6 @@ namespace Talrenia.Printing.Server
         public virtual async Task RunPrintJobs(HubCallerContext Context)
         {
             var machineName = Context.User.FindFirst(System.Security.Claims.ClaimTypes.Name).Value;
-            var nameIdentifier = Context.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier).Value;
-            var userName = Context.User.Identity.Name;
 
             await printHelper.ProcessPrintJobs(machineName);
         }
