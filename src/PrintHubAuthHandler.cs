@@ -41,15 +41,15 @@ namespace Talrenia.Printing.Server
 
             // Only the first two space-separated parts are read; anything after the token is
             // ignored.
-            var serviceParts = authorizationHeader?.Split(' ');
-            if (serviceParts is null || serviceParts.Length < 2)
+            var authorizationParts = authorizationHeader?.Split(' ');
+            if (authorizationParts is null || authorizationParts.Length < 2)
                 return AuthenticateResult.Fail("Bearer Authorization Required");
 
-            string schema = serviceParts[0];
-            if (string.IsNullOrWhiteSpace(schema) || !string.Equals("Bearer", schema, StringComparison.InvariantCultureIgnoreCase))
+            string scheme = authorizationParts[0];
+            if (string.IsNullOrWhiteSpace(scheme) || !string.Equals("Bearer", scheme, StringComparison.InvariantCultureIgnoreCase))
                 return AuthenticateResult.Fail("Bearer Authorization Required");
 
-            string encryptedToken = serviceParts[1];
+            string encryptedToken = authorizationParts[1];
 
             TokenContents tokenContents;
             try
