@@ -65,7 +65,7 @@ namespace Talrenia.Printing.Server
             }
             catch (Exception ex)
             {
-                return AuthenticateResult.Fail($"{ex.Message}");
+                return AuthenticateResult.Fail(ex.Message);
             }
 
             if (tokenContents is null)
